@@ -113,7 +113,7 @@ internal static class MegaAgentStudioNativeSetupWorker {
   /// since killing a service process could make it restart; remaining processes are killed with a
   /// 10 second wait each.
   /// </summary>
-  static void StopProcesses(string target) { List<Process> owned = OwnedProcesses(target); try { if (owned.Count > 0) { HashSet<int> ids = new HashSet<int>(); foreach (Process process in owned) { ids.Add(process.Id); } using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name,ProcessId FROM Win32_Service WHERE State <> 'Stopped'")) using (ManagementObjectCollection services = searcher.Get()) { foreach (ManagementObject service in services) using (service) { if (ids.Contains(Convert.ToInt32(service["ProcessId"], CultureInfo.InvariantCulture))) { using (ServiceController controller = new ServiceController((string)service["Name"])) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10)); } } } } foreach (Process process in owned) { if (!process.HasExited) { process.Kill(); if (!process.WaitForExit(10000)) { throw new IOException("Timed out stopping installed program: " + process.Id); } } } } } finally { foreach (Process process in owned) { process.Dispose(); } } }
+  static void StopProcesses(string target) { List<Process> owned = OwnedProcesses(target); try { if (owned.Count > 0) { HashSet<int> ids = new HashSet<int>(); foreach (Process process in owned) { ids.Add(process.Id); } using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT Name,ProcessId FROM Win32_Service WHERE State <> 'Stopped'")) using (ManagementObjectCollection services = searcher.Get()) { foreach (ManagementObject service in services) using (service) { if (ids.Contains(Convert.ToInt32(service["ProcessId"], CultureInfo.InvariantCulture))) { using (ServiceController controller = new ServiceController((string)service["Name"])) { controller.Stop(); controller.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(10)); } } } } foreach (Process process in owned) { if (!process.HasExited) { process.Kill(); if (!WaitForExit(process, 10000)) { throw new IOException("Timed out stopping installed program: " + process.Id); } } } } } finally { foreach (Process process in owned) { process.Dispose(); } } }
   /// <summary>
   /// A pending journal is removed so the installer does not roll it back; the backup folder name is
   /// returned and only deleted after completion, keeping it if the install fails.
@@ -194,6 +194,10 @@ internal static class MegaAgentStudioNativeSetupWorker {
       int code = ErrorCode(error); Status(control, "ERROR", code, error.Message); return code;
     }
   }
+  /// <summary>
+  /// Polls HasExited, since Mono cannot wait on a process that is not its own child.
+  /// </summary>
+  static bool WaitForExit(Process process, int milliseconds) { Stopwatch clock = Stopwatch.StartNew(); while (!process.HasExited) { if (clock.ElapsedMilliseconds >= milliseconds) { return false; } Thread.Sleep(100); } return true; }
   static int WaitStatus(string control, Process holder, string expected) {
     while (true) {
       string error = Path.Combine(control, "status-ERROR.json"), success = Path.Combine(control, "status-" + expected + ".json");
@@ -235,11 +239,12 @@ internal static class MegaAgentStudioNativeSetupWorker {
     Process process; try { process = Process.GetProcessById((int)Number(holder, "pid")); } catch (ArgumentException) { if (complete) { throw new IOException("The native installation holder is no longer running."); } RemoveOwnedTree(control); return 0; }
     using (process) {
       DateTime start = process.StartTime;
-      // A matching pid with a different start time means the id was reused by another process, so
-      // no command is sent.
-      if (start.ToUniversalTime().Ticks.ToString(CultureInfo.InvariantCulture) != Text(holder, "start")) { throw new IOException("The native installation holder identity changed."); }
+      // A matching pid whose start time differs by a second or more means the id was reused by
+      // another process, so no command is sent; smaller differences are how Mono processes read
+      // the same start time.
+      if (Math.Abs(start.ToUniversalTime().Ticks - Int64.Parse(Text(holder, "start"), CultureInfo.InvariantCulture)) >= TimeSpan.TicksPerSecond) { throw new IOException("The native installation holder identity changed."); }
       AtomicWrite(Path.Combine(control, "command"), Utf8.GetBytes(complete ? "complete" : "cleanup"), false);
-      int result = WaitStatus(control, process, complete ? "COMPLETE" : "CLEANED"); if (!process.WaitForExit(10000)) { throw new IOException("The native installation holder did not release its lock."); }
+      int result = WaitStatus(control, process, complete ? "COMPLETE" : "CLEANED"); if (!WaitForExit(process, 10000)) { throw new IOException("The native installation holder did not release its lock."); }
       if (result == 0) { RemoveOwnedTree(control); } return result;
     }
   }
@@ -251,7 +256,7 @@ internal static class MegaAgentStudioNativeSetupWorker {
     int owner = Int32.Parse(Required(values, "owner-pid"), CultureInfo.InvariantCulture);
     Process process = null; try { process = Process.GetProcessById(owner); } catch (ArgumentException) { }
     // Waits up to 60 seconds for the previous installer window to close before starting a new one.
-    if (process != null) { using (process) { if (!process.WaitForExit(60000)) { throw new IOException("The previous installation window did not close."); } } }
+    if (process != null) { using (process) { if (!WaitForExit(process, 60000)) { throw new IOException("The previous installation window did not close."); } } }
     string arguments = "/ALLUSERS /SP- /NORESTART /DIR=" + Quote(target);
     if (update) { arguments += " --update --studio-root " + Quote(target); }
     ProcessStartInfo startInfo = new ProcessStartInfo(installer, arguments) { UseShellExecute = true };
@@ -268,6 +273,7 @@ internal static class MegaAgentStudioNativeSetupWorker {
       Dictionary<string, string> values = Arguments(args); string command = values["command"];
       if (command == "hold") { return Hold(values); } if (command == "prepare") { return Prepare(values); } if (command == "complete" || command == "cleanup") { return Send(values, command == "complete"); }
       if (command == "persist") { Persist(Required(values, "target"), PersistEnvironment); return 0; }
+      if (command == "device") { Console.WriteLine(Json.Serialize(WindowsDeviceQuery.Collect(Required(values, "target")))); return 0; }
       throw new ArgumentException("Unknown native installation operation.");
     } catch (Exception error) { ReportError(error.Message); return ErrorCode(error); }
   }

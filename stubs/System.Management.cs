@@ -57,8 +57,7 @@ namespace System.Management
         // The related instances of a class are those in the property named after that class.
         public ManagementObjectCollection GetRelated(string relatedClass)
         {
-            var related = Repository.Find(Properties, relatedClass) as IEnumerable;
-            return new ManagementObjectCollection(related == null ? new object[0] : related.Cast<object>());
+            return new ManagementObjectCollection(Repository.Instances(Repository.Find(Properties, relatedClass)));
         }
 
         public void Dispose()
@@ -70,9 +69,9 @@ namespace System.Management
     {
         private readonly List<ManagementObject> instances;
 
-        internal ManagementObjectCollection(IEnumerable<object> instances)
+        internal ManagementObjectCollection(IEnumerable<Dictionary<string, object>> instances)
         {
-            this.instances = instances.OfType<Dictionary<string, object>>().Select(value => new ManagementObject(value)).ToList();
+            this.instances = instances.Select(value => new ManagementObject(value)).ToList();
         }
 
         public IEnumerator GetEnumerator()
@@ -127,9 +126,7 @@ namespace System.Management
             }
 
             var names = select.Groups[1].Value.Trim() == "*" ? null : select.Groups[1].Value.Split(',').Select(name => name.Trim()).ToList();
-            var instances = Repository.Find(Repository.Find(Repository.Load(), scope) as Dictionary<string, object>, select.Groups[2].Value) as IEnumerable;
-            var found = (instances == null ? new object[0] : instances.Cast<object>())
-                .OfType<Dictionary<string, object>>()
+            var found = Repository.Instances(Repository.Find(Repository.Find(Repository.Load(), scope) as Dictionary<string, object>, select.Groups[2].Value))
                 .Where(instance => conditions.All(condition => Matches(instance, condition)))
                 .Select(instance => names == null ? instance : instance.Where(pair => names.Contains(pair.Key, StringComparer.OrdinalIgnoreCase)).ToDictionary(pair => pair.Key, pair => pair.Value));
             return new ManagementObjectCollection(found);
@@ -168,6 +165,12 @@ namespace System.Management
                 return new Dictionary<string, object>();
             }
             return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(path));
+        }
+
+        // The instances that a class or related-class entry holds; none where it holds no array.
+        internal static IEnumerable<Dictionary<string, object>> Instances(object entry)
+        {
+            return (entry as IEnumerable ?? new object[0]).OfType<Dictionary<string, object>>();
         }
 
         // Namespaces, classes and properties are named ignoring case, as in WMI.

@@ -112,21 +112,26 @@ uint32_t CM_Get_Parent(uint32_t *parentDevice, uint32_t device, uint32_t flags)
     return CM_Locate_DevNodeW(parentDevice, parent, flags);
 }
 
-/* The size counts the id's UTF-16 characters without the terminating null. */
+/* The length of an id in UTF-16 characters, without the terminating null. */
+static uint32_t id_length(const wchar16 *id)
+{
+    uint32_t length = 0;
+    while (id[length] != 0)
+    {
+        length++;
+    }
+    return length;
+}
+
 uint32_t CM_Get_Device_ID_Size(uint32_t *length, uint32_t device, uint32_t flags)
 {
     wchar16 id[MAX_ID], parent[MAX_ID];
-    uint32_t size = 0;
     (void)flags;
     if (!read_device(device, id, parent))
     {
         return CR_NO_SUCH_DEVNODE;
     }
-    while (id[size] != 0)
-    {
-        size++;
-    }
-    *length = size;
+    *length = id_length(id);
     return CR_SUCCESS;
 }
 
@@ -134,11 +139,12 @@ uint32_t CM_Get_Device_IDW(uint32_t device, wchar16 *buffer, uint32_t bufferLeng
 {
     wchar16 id[MAX_ID], parent[MAX_ID];
     uint32_t size;
-    if (CM_Get_Device_ID_Size(&size, device, flags) != CR_SUCCESS)
+    (void)flags;
+    if (!read_device(device, id, parent))
     {
         return CR_NO_SUCH_DEVNODE;
     }
-    read_device(device, id, parent);
+    size = id_length(id);
     if (bufferLength < size + 1)
     {
         return CR_BUFFER_SMALL;

@@ -45,10 +45,9 @@ public sealed class WorkerTests : IDisposable
             process.Kill();
         }
         // With its owner gone a holder reports CLEANED and exits; it is let go before its folder.
-        var holder = Path.Combine(control, "holder.json");
-        if (File.Exists(holder))
+        if (File.Exists(Path.Combine(control, "holder.json")))
         {
-            WaitGone((int)Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(holder))["pid"]);
+            WaitGone(HolderId());
         }
         Directory.Delete(root, true);
     }
@@ -91,7 +90,7 @@ public sealed class WorkerTests : IDisposable
     {
         EarlierInstall();
         Assert.Equal(0, Prepare(null).Code);
-        var holder = (int)Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(control, "holder.json")))["pid"];
+        var holder = HolderId();
         CopyPayloadIn();
         Write("site-config.json", "{\"apiBase\":\"https://example.test\",\"deviceType\":\"tablet\"}");
         var auth = Write("data/desktop-user-data/ai-znt-auth.json", "{\"token\":\"t\",\"deviceType\":\"tablet\"}");
@@ -338,6 +337,11 @@ public sealed class WorkerTests : IDisposable
             process.WaitForExit();
             return (process.ExitCode, output, error.Result);
         }
+    }
+
+    private int HolderId()
+    {
+        return (int)Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(control, "holder.json")))["pid"];
     }
 
     private static void WaitGone(int id)

@@ -34,12 +34,11 @@ internal static class WindowsDeviceQuery
         // Win32_LogicalDisk identifies drives without a trailing separator, so a root of "E:\"
         // becomes "E:" before it is matched.
         string driveId = root.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-        Dictionary<string, object> disk = FindUsbDisk(driveId);
         return new Dictionary<string, object>
         {
             { "targetPath", targetPath },
             { "driveRoot", root },
-            { "disk", disk },
+            { "disk", FindUsbDisk(driveId) },
             { "adapters", ReadPhysicalAdapters() },
             { "systemUuid", ReadFirstString("SELECT UUID FROM Win32_ComputerSystemProduct", "UUID") },
             { "computerName", Environment.MachineName },
@@ -75,8 +74,7 @@ internal static class WindowsDeviceQuery
                         List<string> pnpDeviceIds = ReadPnpParentChain(pnpDeviceId);
                         // The drive's own interface type and ID are checked first. Its ancestors
                         // are checked only when those do not show USB.
-                        bool usbStorage = IsUsbStorageDisk(interfaceType, pnpDeviceId, pnpDeviceIds);
-                        if (!usbStorage)
+                        if (!IsUsbStorageDisk(interfaceType, pnpDeviceId, pnpDeviceIds))
                         {
                             continue;
                         }
@@ -160,8 +158,7 @@ internal static class WindowsDeviceQuery
             {
                 // The legacy query cannot filter on PhysicalAdapter, so virtual adapters are
                 // dropped here.
-                bool physical = ReadBoolean(adapter, "PhysicalAdapter");
-                if (!physical)
+                if (!ReadBoolean(adapter, "PhysicalAdapter"))
                 {
                     continue;
                 }
@@ -182,9 +179,8 @@ internal static class WindowsDeviceQuery
 
     private static bool IsUsbStorageDisk(string interfaceType, string pnpDeviceId, List<string> pnpDeviceIds)
     {
-        bool drive = string.Equals(interfaceType, "USB", StringComparison.OrdinalIgnoreCase) ||
-                     pnpDeviceId.StartsWith(@"USBSTOR\", StringComparison.OrdinalIgnoreCase);
-        if (drive)
+        if (string.Equals(interfaceType, "USB", StringComparison.OrdinalIgnoreCase) ||
+            pnpDeviceId.StartsWith(@"USBSTOR\", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -254,12 +250,12 @@ internal static class WindowsDeviceQuery
         // The reported size does not count the terminating null, so one extra character is
         // allocated and passed as the buffer length. For example, a size of 40 gives a buffer of
         // 41.
-        var sb = new StringBuilder((int)length + 1);
-        if (CM_Get_Device_IDW(deviceInstance, sb, length + 1, 0) != CrSuccess)
+        var buffer = new StringBuilder((int)length + 1);
+        if (CM_Get_Device_IDW(deviceInstance, buffer, length + 1, 0) != CrSuccess)
         {
             return string.Empty;
         }
-        return sb.ToString().Trim();
+        return buffer.ToString().Trim();
     }
 
     private static string ReadFirstString(string query, string propertyName)
